@@ -581,6 +581,18 @@ namespace DALVOTEC.FybCommon
                 text, size, Color.white, TextAnchor.MiddleCenter, true, true);
         }
 
+        static int _stackFrame = -1;
+        static float _stacked;
+
+        /// <summary>Notes drawn in the same frame stack upwards: how far up this one goes, with its height kept for the next.</summary>
+        static float HintStack(float height)
+        {
+            if (_stackFrame != Time.frameCount) { _stackFrame = Time.frameCount; _stacked = 0f; }
+            float at = _stacked;
+            _stacked += height;
+            return at;
+        }
+
         static int _loadFrame = -1;
 
         /// <summary>True while the game's own loading screen is up — my notes steer clear of it.</summary>

@@ -45,60 +45,60 @@ namespace DALVOTEC.FybCommon
         // The read lives in its own non-inlined method, so a missing member fails inside
         // Level's try rather than when Level itself is compiled.
         [MethodImpl(MethodImplOptions.NoInlining)] private static int Level() { try { return LevelInner(); } catch { return 0; } }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static int LevelInner() => FortifyApi.Level;
+        [MethodImpl(MethodImplOptions.NoInlining)] private static int LevelInner() => HoldTheFort.FortifyApi.Level;
         /// <summary>
         /// Each forwarder below names FortifyApi directly, so calling one without HTF loaded can
         /// fail when that method is compiled. Check Present first. NoInlining keeps any such
         /// failure inside the forwarder that was called.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string?  Version() => FortifyApi.Version;
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool     DevKeys() => FortifyApi.DevKeys;
-        [MethodImpl(MethodImplOptions.NoInlining)] public static KeyCode  UseKey()  => FortifyApi.UseKey;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string?  Version() => HoldTheFort.FortifyApi.Version;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool     DevKeys() => HoldTheFort.FortifyApi.DevKeys;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static KeyCode  UseKey()  => HoldTheFort.FortifyApi.UseKey;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogEvent(string kind, string place, int crew, string outcome)
-            => FortifyApi.LogEvent(kind, place, crew, outcome);
+            => HoldTheFort.FortifyApi.LogEvent(kind, place, crew, outcome);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static System.Collections.Generic.IReadOnlyList<(string Artist, AudioClip Clip)>? Songs()
-            => FortifyApi.YourSongs;
+            => HoldTheFort.FortifyApi.YourSongs;
 
         /// <summary>
         /// The arguments are passed through unchanged, with no checks or defaults on this side.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void ReserveArea(string key, Vector3 c, float r, float lot) => FortifyApi.ReserveArea(key, c, r, lot);
+        public static void ReserveArea(string key, Vector3 c, float r, float lot) => HoldTheFort.FortifyApi.ReserveArea(key, c, r, lot);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddBuildArea(string key, Func<Vector3, bool> inside, Transform? frame)
-            => FortifyApi.AddBuildArea(key, inside, frame);
+            => HoldTheFort.FortifyApi.AddBuildArea(key, inside, frame);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void RemoveBuildArea(string key) => FortifyApi.RemoveBuildArea(key);
+        public static void RemoveBuildArea(string key) => HoldTheFort.FortifyApi.RemoveBuildArea(key);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddShelter(string key, Func<Vector3, bool> inside) => FortifyApi.AddShelter(key, inside);
+        public static void AddShelter(string key, Func<Vector3, bool> inside) => HoldTheFort.FortifyApi.AddShelter(key, inside);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void RemoveShelter(string key) => FortifyApi.RemoveShelter(key);
+        public static void RemoveShelter(string key) => HoldTheFort.FortifyApi.RemoveShelter(key);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddTreeClearing(string key, Vector3 c, float r) => FortifyApi.AddTreeClearing(key, c, r);
+        public static void AddTreeClearing(string key, Vector3 c, float r) => HoldTheFort.FortifyApi.AddTreeClearing(key, c, r);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void RemoveTreeClearing(string key) => FortifyApi.RemoveTreeClearing(key);
+        public static void RemoveTreeClearing(string key) => HoldTheFort.FortifyApi.RemoveTreeClearing(key);
 
         /// <summary>
         /// Returns false if the spot could not be taken.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool ParkFoodTruck(string key, Vector3 p, float yaw) => FortifyApi.ParkFoodTruck(key, p, yaw);
+        public static bool ParkFoodTruck(string key, Vector3 p, float yaw) => HoldTheFort.FortifyApi.ParkFoodTruck(key, p, yaw);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void ReleaseFoodTruck(string key) => FortifyApi.ReleaseFoodTruck(key);
+        public static void ReleaseFoodTruck(string key) => HoldTheFort.FortifyApi.ReleaseFoodTruck(key);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool FoodTruckParkedBy(string key) => FortifyApi.FoodTruckParkedBy(key);
+        public static bool FoodTruckParkedBy(string key) => HoldTheFort.FortifyApi.FoodTruckParkedBy(key);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void DevView(Vector3 from, Vector3 at) => FortifyApi.DevView(from, at);
+        public static void DevView(Vector3 from, Vector3 at) => HoldTheFort.FortifyApi.DevView(from, at);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void DevViewEnd() => FortifyApi.DevViewEnd();
+        public static void DevViewEnd() => HoldTheFort.FortifyApi.DevViewEnd();
 
         /// <summary>
         /// Sets HTF's own input suppression flag, found by reflection; does nothing if HTF

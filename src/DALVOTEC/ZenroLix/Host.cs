@@ -1,7 +1,6 @@
 using MelonLoader;
 using UnityEngine;
 using DALVOTEC.FybCommon;
-using DALVOTEC.FybCommon.Character;
 
 namespace DALVOTEC.ZenroLix;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using S1API;
 using S1API.Items;
-using S1API.Items.Storable;
 using S1API.Rendering;
 using S1API.Shops;
 using UnityEngine;

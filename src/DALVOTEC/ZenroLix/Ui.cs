@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 
-namespace DALVOTEC.ZenroLix
+namespace DALVOTEC.FybCommon
 {
     /// <summary>The mouse, and once-per-frame drawing helpers (everything below draws from inside OnGUI).</summary>
     internal static class Ui
@@ -26,7 +26,7 @@ namespace DALVOTEC.ZenroLix
             _mouse = MouseGui();
             // An unconsumed click stays armed for the press frame and the next one. For example,
             // pressed on frame 100, it drops at the Capture on frame 102.
-            if (InputUtil.MouseDown(0)) { _click = true; _clickFrame = Time.frameCount; }
+            if (Keys.MouseDown(0)) { _click = true; _clickFrame = Time.frameCount; }
             else if (_click && Time.frameCount - _clickFrame > 1) _click = false;
         }
 

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DALVOTEC.FybCommon
+{
+    /// <summary>
+    /// Clears trees out of registered spheres of ground: the renderers and colliders of every
+    /// scene object whose name mentions a tree and whose position lies in a clearing. Everything
+    /// switched off is switched back on when its clearing goes.
+    /// </summary>
+    internal static class TreeCut
+    {
+        /// Clearings by key: a centre and a radius each.
+        private static readonly Dictionary<string, (Vector3 Centre, float Radius)> Clearings = new();
+        /// <summary>
+        /// What each clearing switched off; only what was on when cut, so a restore never turns on
+        /// one that was already off.
+        /// </summary>
+        private static readonly Dictionary<string, List<Renderer>> HiddenRenderers = new();
+        private static readonly Dictionary<string, List<Collider>> HiddenColliders = new();
+        private static float _next;
+
+        public static void Add(string key, Vector3 centre, float radius)
+        {
+            if (key == null) return;
+            try { Clearings[key] = (centre, radius); } catch { }
+        }
+
+        public static void Remove(string key)
+        {
+            if (key == null) return;
+            try { Clearings.Remove(key); Restore(key); } catch { }
+        }
+
+        public static void Update()
+        {
+            if (Clearings.Count == 0) return;
+            if (Time.unscaledTime < _next) return;
+            // Checked at most once a second on unscaled time, so a paused game still clears.
+            _next = Time.unscaledTime + 1f;
+            try
+            {
+                var all = UnityEngine.Object.FindObjectsOfType<GameObject>();
+                if (all == null) return;
+                foreach (var go in all)
+                {
+                    if (go == null || go.name.IndexOf("tree", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    var p = go.transform.position;
+                    foreach (var kv in Clearings)
+                    {
+                        if ((p - kv.Value.Centre).sqrMagnitude > kv.Value.Radius * kv.Value.Radius) continue;
+                        if (!HiddenRenderers.TryGetValue(kv.Key, out var rs)) HiddenRenderers[kv.Key] = rs = new();
+                        if (!HiddenColliders.TryGetValue(kv.Key, out var cs)) HiddenColliders[kv.Key] = cs = new();
+                        foreach (var r in go.GetComponentsInChildren<Renderer>()) if (r != null && r.enabled) { r.enabled = false; rs.Add(r); }
+                        foreach (var c in go.GetComponentsInChildren<Collider>()) if (c != null && c.enabled) { c.enabled = false; cs.Add(c); }
+                        break;
+                    }
+                }
+            }
+            catch { }
+        }
+
+        private static void Restore(string key)
+        {
+            if (HiddenRenderers.Remove(key, out var rs)) foreach (var r in rs) { try { if (r != null) r.enabled = true; } catch { } }
+            if (HiddenColliders.Remove(key, out var cs)) foreach (var c in cs) { try { if (c != null) c.enabled = true; } catch { } }
+        }
+
+        /// World changed: everything cut comes back and the clearings are dropped.
+        public static void Reset()
+        {
+            foreach (var key in new List<string>(HiddenRenderers.Keys)) Restore(key);
+            foreach (var key in new List<string>(HiddenColliders.Keys)) Restore(key);
+            Clearings.Clear();
+        }
+    }
+}
