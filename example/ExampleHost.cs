@@ -134,6 +134,7 @@ public sealed class ExampleHost
         MelonCoroutines.Step();
         GUI.Drawn.Clear();
         Mod.OnGUI();
+        Object.EndOfFrame();
         Input.Down.Clear();
     }
 

@@ -8,7 +8,7 @@ namespace HoldTheFort
     /// <summary>The add-on contract (level 3). Everything it is handed is kept in the dictionaries below.</summary>
     public static partial class FortifyApi
     {
-        public static int Level => 3;
+        public static int Level { get; set; } = 3;
         public static string Version => "1.0.0-standin";
         public static KeyCode UseKey { get; set; } = KeyCode.F;
         public static bool DevKeys { get; set; } = true;

@@ -12,9 +12,8 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer { get; private set; } = Next();
         static IntPtr Next() => new(Interlocked.Add(ref _next, 16));
         /// <summary>A field-by-field copy with a pointer of its own.</summary>
-        protected internal Il2CppObjectBase CloneObject() { var o = (Il2CppObjectBase)MemberwiseClone(); o.Pointer = Next(); return o; }
+        internal Il2CppObjectBase CloneObject() { var o = (Il2CppObjectBase)MemberwiseClone(); o.Pointer = Next(); return o; }
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => (T)this;
         public Il2CppSystem.Type GetIl2CppType() => new Il2CppSystem.Type(GetType().Name);
     }
 }
