@@ -1,4 +1,4 @@
-// Stand-in for the game (Schedule One): singletons, the item registry, game input, notices, loading and saves.
+// Stand-in for the game's types: singletons, the item registry, game input, notices, loading and saves.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Schedule One): item definitions and instances, stored-item models, equippables.
+// Stand-in for the game's types: item definitions and instances, stored-item models, equippables.
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Schedule One): the local player, their camera, movement and hotbar inventory.
+// Stand-in for the game's types: the local player, their camera, movement and hotbar inventory.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Schedule One): NPCs and their avatars, map pieces, properties, building, weather.
+// Stand-in for the game's types: NPCs and their avatars, map pieces, properties, building, weather.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.AvatarFramework;

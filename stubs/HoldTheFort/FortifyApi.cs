@@ -1,4 +1,4 @@
-// Stand-in for the companion mod "Hold The Fort" (EldeLio.Schedule2): its public API for add-ons and its input flag.
+// Stand-in for the companion mod (namespace HoldTheFort, assembly EldeLio.Schedule2): its public API for add-ons and its input flag.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
