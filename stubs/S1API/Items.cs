@@ -99,11 +99,6 @@ namespace S1API.Shops
     {
         static readonly List<Shop> Shops = new List<Shop>();
 
-        /// <summary>Host: adds a shop with this name (or returns the one there is).</summary>
-        public static Shop AddShop(string name) { var s = GetShopByName(name); if (s == null) Shops.Add(s = new Shop(name)); return s; }
-        /// <summary>Host: the scene's shops go (the next scene adds them again).</summary>
-        public static void ClearShops() => Shops.Clear();
-
         public static Shop GetShopByName(string name) => Shops.Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Listings show the game definition's icon itself, so there is nothing to copy.</summary>

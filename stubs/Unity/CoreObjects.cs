@@ -31,17 +31,8 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the frame (see EndOfFrame), as Unity does.</summary>
         public static void Destroy(Object o) { if (!Dead(o) && !Doomed.Contains(o)) Doomed.Add(o); }
         public static void DestroyImmediate(Object o) { if (!Dead(o)) o.Kill(); }
-        public static void DontDestroyOnLoad(Object o)
-        {
-            var g = o is Component c ? c.gameObject : o as GameObject;
-            if (g != null) g.transform.root.gameObject.kept = true;
-        }
-
-        /// <summary>Host: the scene ends, as when leaving to the menu; every root object not kept by DontDestroyOnLoad goes.</summary>
-        public static void UnloadScene()
-        {
-            foreach (var g in All().OfType<GameObject>().ToArray()) if (!Dead(g) && g.transform.parent == null && !g.kept) g.Kill();
-        }
+        /// <summary>There is one scene here and it is never unloaded, so every object already stays.</summary>
+        public static void DontDestroyOnLoad(Object o) { }
 
         /// <summary>Host: call once at the end of every frame; runs the deferred Destroy calls.</summary>
         public static void EndOfFrame()
@@ -106,7 +97,6 @@ namespace UnityEngine
     public partial class GameObject : Object
     {
         internal readonly List<Component> comps = new();
-        internal bool kept;
         bool _active = true;
         public GameObject() : this("") { }
         public GameObject(string name) { this.name = name; comps.Add(new Transform { go = this }); }
