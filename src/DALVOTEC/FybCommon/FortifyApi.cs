@@ -582,12 +582,14 @@ namespace DALVOTEC.FybCommon
         }
 
         static int _stackFrame = -1;
+        static EventType _stackEvent;
         static float _stacked;
 
-        /// <summary>Notes drawn in the same frame stack upwards: how far up this one goes, with its height kept for the next.</summary>
+        /// <summary>Notes drawn in the same GUI pass stack upwards: how far up this one goes, with its height kept for the next.</summary>
         static float HintStack(float height)
         {
-            if (_stackFrame != Time.frameCount) { _stackFrame = Time.frameCount; _stacked = 0f; }
+            var e = Event.current != null ? Event.current.type : EventType.Repaint;
+            if (_stackFrame != Time.frameCount || _stackEvent != e) { _stackFrame = Time.frameCount; _stackEvent = e; _stacked = 0f; }
             float at = _stacked;
             _stacked += height;
             return at;
