@@ -111,8 +111,8 @@ public sealed class ExampleHost
         Directory.CreateDirectory(SlotFolder);
         string stamp = Path.Combine(SlotFolder, "created.txt");
         if (fresh || !File.Exists(stamp)) File.WriteAllText(stamp, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
-        var created = new DateTime(long.Parse(File.ReadAllText(stamp), CultureInfo.InvariantCulture), DateTimeKind.Utc);
-        Loads.ActiveSaveInfo = new SaveInfo { SavePath = SlotFolder, DateCreated = new Il2CppSystem.DateTime(created.Ticks, Il2CppSystem.DateTimeKind.Utc) };
+        long created = long.Parse(File.ReadAllText(stamp), CultureInfo.InvariantCulture);
+        Loads.ActiveSaveInfo = new SaveInfo { SavePath = SlotFolder, DateCreated = new Il2CppSystem.DateTime(created, Il2CppSystem.DateTimeKind.Utc) };
         Loads.IsGameLoaded = true;
         GameLifecycle.RaiseLoadComplete();
     }
@@ -151,11 +151,11 @@ public sealed class ExampleHost
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-    /// <summary>Carries out one typed command; returns false for an unknown one.</summary>
-    public bool Run(string line)
+    /// <summary>Carries out one typed command.</summary>
+    public void Run(string line)
     {
         var a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (a.Length == 0) return true;
+        if (a.Length == 0) return;
         string rest = line.Trim().Substring(a[0].Length).Trim();
         switch (a[0])
         {
@@ -217,8 +217,7 @@ public sealed class ExampleHost
             case "newgame": Leave(); Load(fresh: true); break;
             case "lobby": Lobby.Join(a[1], ulong.Parse(a[2])); break;
             case "typing": GameInput.IsTyping = a.Length < 2 || a[1] == "on"; break;
-            default: Console.WriteLine($"> unknown command: {a[0]}"); return false;
+            default: Console.WriteLine($"> unknown command: {a[0]}"); break;
         }
-        return true;
     }
 }

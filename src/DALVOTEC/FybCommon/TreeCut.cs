@@ -17,8 +17,7 @@ namespace DALVOTEC.FybCommon
         /// What each clearing switched off; only what was on when cut, so a restore never turns on
         /// one that was already off.
         /// </summary>
-        private static readonly Dictionary<string, List<Renderer>> HiddenRenderers = new();
-        private static readonly Dictionary<string, List<Collider>> HiddenColliders = new();
+        private static readonly Dictionary<string, (List<Renderer> Renderers, List<Collider> Colliders)> Hidden = new();
         private static float _next;
 
         public static void Add(string key, Vector3 centre, float radius)
@@ -50,10 +49,9 @@ namespace DALVOTEC.FybCommon
                     foreach (var kv in Clearings)
                     {
                         if ((p - kv.Value.Centre).sqrMagnitude > kv.Value.Radius * kv.Value.Radius) continue;
-                        if (!HiddenRenderers.TryGetValue(kv.Key, out var rs)) HiddenRenderers[kv.Key] = rs = new();
-                        if (!HiddenColliders.TryGetValue(kv.Key, out var cs)) HiddenColliders[kv.Key] = cs = new();
-                        foreach (var r in go.GetComponentsInChildren<Renderer>()) if (r != null && r.enabled) { r.enabled = false; rs.Add(r); }
-                        foreach (var c in go.GetComponentsInChildren<Collider>()) if (c != null && c.enabled) { c.enabled = false; cs.Add(c); }
+                        if (!Hidden.TryGetValue(kv.Key, out var h)) Hidden[kv.Key] = h = (new(), new());
+                        foreach (var r in go.GetComponentsInChildren<Renderer>()) if (r != null && r.enabled) { r.enabled = false; h.Renderers.Add(r); }
+                        foreach (var c in go.GetComponentsInChildren<Collider>()) if (c != null && c.enabled) { c.enabled = false; h.Colliders.Add(c); }
                         break;
                     }
                 }
@@ -63,15 +61,15 @@ namespace DALVOTEC.FybCommon
 
         private static void Restore(string key)
         {
-            if (HiddenRenderers.Remove(key, out var rs)) foreach (var r in rs) { try { if (r != null) r.enabled = true; } catch { } }
-            if (HiddenColliders.Remove(key, out var cs)) foreach (var c in cs) { try { if (c != null) c.enabled = true; } catch { } }
+            if (!Hidden.Remove(key, out var h)) return;
+            foreach (var r in h.Renderers) { try { if (r != null) r.enabled = true; } catch { } }
+            foreach (var c in h.Colliders) { try { if (c != null) c.enabled = true; } catch { } }
         }
 
         /// World changed: everything cut comes back and the clearings are dropped.
         public static void Reset()
         {
-            foreach (var key in new List<string>(HiddenRenderers.Keys)) Restore(key);
-            foreach (var key in new List<string>(HiddenColliders.Keys)) Restore(key);
+            foreach (var key in new List<string>(Hidden.Keys)) Restore(key);
             Clearings.Clear();
         }
     }
