@@ -422,8 +422,8 @@ internal static class Rod
         // Sized to the hand.
         float s = Mathf.Clamp(0.55f / Mathf.Max(0.05f, big), 0.3f, 1.6f);
         _show.transform.localScale = Vector3.one * s;
-        _show.transform.localPosition = new Vector3(0f, -0.08f, 0.7f) - (_show.transform.localRotation * (b.center * s));
         _show.transform.localRotation = Quaternion.Euler(0f, 90f, 10f);
+        _show.transform.localPosition = new Vector3(0f, -0.08f, 0.7f) - (_show.transform.localRotation * (b.center * s));
     }
 
     private static GameObject _stashTpl;

@@ -137,10 +137,10 @@ namespace DALVOTEC.ZenroLix
                 // Shorter than last time: blank what's left so nobody reads stale tail.
                 for (int i = chunks; i < _publishedChunks; i++)
                     SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_" + i, "");
-                // Written after the chunks and carrying the full length, so readers can check the
+                // Written after the chunks and carrying the length they hold, so readers can check the
                 // joined chunks against it.
                 SteamMatchmaking.SetLobbyMemberData(lobby, Key + "_n",
-                    chunks.ToString(CultureInfo.InvariantCulture) + "|" + payload.Length.ToString(CultureInfo.InvariantCulture));
+                    chunks.ToString(CultureInfo.InvariantCulture) + "|" + Math.Min(payload.Length, chunks * Chunk).ToString(CultureInfo.InvariantCulture));
                 _publishedChunks = chunks;
                 // Set only once every write has gone through. A throw leaves it stale, so the next
                 // build publishes again.

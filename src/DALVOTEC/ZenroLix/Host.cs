@@ -97,9 +97,9 @@ internal static class Host
         try
         {
             Placement.Update();
-            try { CoopMirror.Update(); } catch { }          // co-op mirror must survive any placement hiccup
         }
         catch (System.Exception ex) { if (Time.frameCount % 600 == 0) Kit.Log?.Warning("Placement: " + ex.Message); }
+        try { CoopMirror.Update(); } catch { }          // co-op mirror must survive any placement hiccup
         // Dev give needs dev keys enabled, Left Alt held and DevGiveKey pressed.
         if (FortifyApi.DevKeys && FortifyApi.KeyHeld(KeyCode.LeftAlt) && FortifyApi.KeyDown(Kit.DevGiveKey)) Placement.DevGive();
         return true;
