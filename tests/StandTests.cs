@@ -33,12 +33,7 @@ public class StandTests(World world)
             "> You need $150 in cash for a rod.", "[Cash] -$150 (now $850)", "[Cash] -$20 (now $830)", "> Sell your catch (3)  -  $84",
             "[Cash] +$84 (now $914)", "> Sell your catch\n", "> Randy paid $84 for 3 catches.", "> gf_rod x1\n> gf_bait x10\n> cash $914", "> [E] Randy's Bait & Rods",
         };
-        int at = 0;
-        foreach (var e in expected)
-        {
-            at = o.IndexOf(e, at, StringComparison.Ordinal);
-            Assert.True(at >= 0, $"missing in order: {e}\n{o}");
-        }
+        PlacementTests.InOrder(o, expected);
         Assert.Equal(3, o.Split("[Cash]").Length - 1);   // rod, bait, sale: the refused rod took nothing
     }
 

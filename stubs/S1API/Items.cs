@@ -85,7 +85,7 @@ namespace S1API.Shops
 {
     using S1API.Items;
 
-    /// <summary>A shop the host added, with the items put on its shelves.</summary>
+    /// <summary>A game shop, with the items put on its shelves (this world has none).</summary>
     public partial class Shop
     {
         public string Name { get; }

@@ -102,12 +102,12 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        /// <summary>Active, enabled colliders with a simulated shape, on a layer in the mask, triggers per the query.</summary>
+        /// <summary>Active (as FindObjectsOfType gives them), enabled colliders with a simulated shape, on a layer in the mask, triggers per the query.</summary>
         static IEnumerable<(Collider c, Obb b)> Solids(int layerMask, QueryTriggerInteraction q)
         {
             foreach (var c in Object.FindObjectsOfType<Collider>())
             {
-                if (c == null || !c.enabled || c.gameObject == null || !c.gameObject.activeInHierarchy) continue;
+                if (c == null || !c.enabled) continue;
                 if (((layerMask >> (c.gameObject.layer & 31)) & 1) == 0) continue;
                 // Unity's global default lets queries hit triggers, so only Ignore skips them.
                 if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;

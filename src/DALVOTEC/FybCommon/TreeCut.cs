@@ -23,13 +23,14 @@ namespace DALVOTEC.FybCommon
         public static void Add(string key, Vector3 centre, float radius)
         {
             if (key == null) return;
-            try { Clearings[key] = (centre, radius); } catch { }
+            Clearings[key] = (centre, radius);
         }
 
         public static void Remove(string key)
         {
             if (key == null) return;
-            try { Clearings.Remove(key); Restore(key); } catch { }
+            Clearings.Remove(key);
+            Restore(key);
         }
 
         public static void Update()
