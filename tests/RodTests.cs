@@ -19,7 +19,7 @@ public class RodTests(World world)
 
     static string[] Said(string o) => o.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("> ")).ToArray();
 
-    [Fact] // J5
+    [Fact]
     public void ACastBiteHookAndReelLandTheCatch()
     {
         var o = World.Example(Ready + "screen;" + Cast + "dev Bite;frames 2;screen;click;frames 1;screen;dev Reeled;wait 3;inv;dev State");
@@ -35,7 +35,7 @@ public class RodTests(World world)
         else Assert.Contains($"> {c.Id} x1", o);
     }
 
-    [Fact] // J6
+    [Fact]
     public void DevCallsWorkOnlyInTheirState()
     {
         var o = World.Example("dev Bite;dev Hook;dev Reeled;" + Ready + Cast + "dev Reeled;dev Hook;frames 1;dev Hook;dev Bite;frames 1;dev State;dev Reeled");
@@ -47,7 +47,7 @@ public class RodTests(World world)
         Assert.Equal("> reeled in", Said(o)[8]);
     }
 
-    [Fact] // J5: the hint follows the aim
+    [Fact] // the hint follows the aim
     public void TheAimIsRefusedWhereNoCastCanGo()
     {
         var o = World.Example("give gf_rod 1;equip gf_rod;look 0 0 20;wait 0.2;screen;give gf_bait 2;wait 0.2;screen;look 0 0 -15;wait 0.2;screen;"
@@ -56,13 +56,13 @@ public class RodTests(World world)
                              "> Too close - aim a bit further out", "> You're too low to cast here", "> Something's in the way" }, Said(o));
     }
 
-    [Theory] // J5: a click within 1.4 s of the bite hooks; later, the bait is stolen
+    [Theory] // a click within 1.4 s of the bite hooks; later, the bait is stolen
     [InlineData("1.3", "> Reeling, ")]
     [InlineData("1.5", "[notice] Gone Fishing: Too slow - it stole the bait.")]
     public void TheHookTakesAClickWithinOnePointFourSeconds(string after, string expected)
         => Assert.Contains(expected, World.Example(Ready + Cast + $"dev Bite;frames 1;wait {after};click;dev State"));
 
-    [Fact] // J5: reeling in early spends the bait; putting the rod away ends a wait quietly, a fight with a message
+    [Fact] // reeling in early spends the bait; putting the rod away ends a wait quietly, a fight with a message
     public void ReelingInEarlyOrPuttingTheRodAwayEndsTheCast()
     {
         var o = World.Example(Ready + Cast + "click;frames 1;" + Cast + "equip none;frames 2;dev State;equip gf_rod;wait 0.2;"
@@ -80,14 +80,14 @@ public class RodTests(World world)
     static object Call(string name, params object[] a) => R.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
     Camera Cam => world.Host.CameraObject.GetComponent<Camera>();
 
-    [Theory] // J5: held, the tension climbs to 1 and the line snaps; let go, it goes slack and slips off after 1.8 s
+    [Theory] // held, the tension climbs to 1 and the line snaps; let go, it goes slack and slips off after 1.8 s
     [InlineData(true, "SNAP! The line broke and the Mackerel got away.", 2.05, 2.2)]
     [InlineData(false, "The line went slack and it slipped off the hook.", 0.52 + 1.8, 0.52 + 1.9)]
     public void TheLineSnapsAtFullTensionAndSlipsWhenSlack(bool hold, string notice, double from, double to)
     {
         Rod.Reset();
         Time.deltaTime = 1f / 60f;
-        Set("_s", Enum.Parse(F("_s").FieldType, "Reeling"));
+        Set("_phase", Enum.Parse(F("_phase").FieldType, "Reeling"));
         Set("_fish", FishCore.Catches[0]); Set("_kg", 0.5f); Set("_cam", Cam); Set("_bobber", new GameObject("GF_TestBobber"));
         Set("_tension", 0.35f); Set("_progress", 0f); Set("_slackSince", -1f); Set("_surgeAt", float.MaxValue);   // no surges
         int lost = Rod.Lost;
@@ -99,7 +99,7 @@ public class RodTests(World world)
         Assert.Contains("[notice] Gone Fishing: " + notice, world.Out.ToString());
     }
 
-    [Theory] // J5: at night (20:00-04:59) the catches worth 90 or more that aren't junk weigh 1.8x
+    [Theory] // at night (20:00-04:59) the catches worth 90 or more that aren't junk weigh 1.8x
     [InlineData(1200, 12.6 / 100)]
     [InlineData(2200, 12.6 * 1.8 / (100 + 12.6 * 0.8))]
     [InlineData(300, 12.6 * 1.8 / (100 + 12.6 * 0.8))]
@@ -113,7 +113,7 @@ public class RodTests(World world)
         Assert.InRange(big / (double)n, share - 0.012, share + 0.012);
     }
 
-    [Fact] // J5: a Lost Stash pays $250-$900 in tens, in cash
+    [Fact] // a Lost Stash pays $250-$900 in tens, in cash
     public void ALostStashPaysBetween250And900()
     {
         float cash = Money.Balance;
@@ -133,7 +133,7 @@ public class RodTests(World world)
         Assert.All(paid, v => Assert.Equal(0, v % 10));
     }
 
-    [Fact] // J5: the water level comes from the water collider, else the highest big flat water surface, else the default
+    [Fact] // the water level comes from the water collider, else the highest big flat water surface, else the default
     public void TheWaterLevelHasThreeSources()
     {
         var sea = Object.FindObjectsOfType<WaterCollider>().Single().gameObject;

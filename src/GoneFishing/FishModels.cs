@@ -26,7 +26,7 @@ namespace GoneFishing
                 foreach (var m in r.sharedMaterials)
                 {
                     if (m == null || !Fixed.Add(m.GetInstanceID())) continue;
-                    var c = m.color; c = c.gamma; m.color = c;
+                    var c = m.color.gamma; m.color = c;
                     // Materials that expose _BaseColor get the same converted colour there too.
                     if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", c);
                 }
@@ -63,15 +63,15 @@ namespace GoneFishing
         public static Bounds LocalBounds(GameObject go)
         {
             // With no meshes the result stays default: zero centre and size.
-            bool first = false;
-            Bounds wb = default;
-            var w2l = go.transform.worldToLocalMatrix;
+            bool any = false;
+            Bounds bounds = default;
+            var worldToLocal = go.transform.worldToLocalMatrix;
             foreach (var mf in go.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (mf.sharedMesh == null) continue;
                 var b = mf.sharedMesh.bounds;
                 // Maps mesh space into go's local space.
-                var m = w2l * mf.transform.localToWorldMatrix;
+                var m = worldToLocal * mf.transform.localToWorldMatrix;
                 // All eight corners are transformed because, after rotation, any of them can be an
                 // extreme. Bits 1, 2 and 4 pick min or max on x, y and z.
                 for (int i = 0; i < 8; i++)
@@ -81,11 +81,11 @@ namespace GoneFishing
                         (i & 2) == 0 ? b.min.y : b.max.y,
                         (i & 4) == 0 ? b.min.z : b.max.z);
                     var p = m.MultiplyPoint3x4(corner);
-                    if (!first) { wb = new Bounds(p, Vector3.zero); first = true; }
-                    else wb.Encapsulate(p);
+                    if (!any) { bounds = new Bounds(p, Vector3.zero); any = true; }
+                    else bounds.Encapsulate(p);
                 }
             }
-            return wb;
+            return bounds;
         }
 
         /// An active copy with no colliders and no shadows.

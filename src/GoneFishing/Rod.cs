@@ -1,5 +1,5 @@
 using System;
-using Hand = DALVOTEC.FybCommon.FortifyApi;
+using DALVOTEC.FybCommon;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Map;
@@ -13,10 +13,10 @@ namespace GoneFishing;
 // click to hook, then hold to reel while juggling the line's tension.
 internal static class Rod
 {
-    private enum S { Idle, Casting, Waiting, Bite, Reeling, Landed }
-    private static S _s = S.Idle;
+    private enum Phase { Idle, Casting, Waiting, Bite, Reeling, Landed }
+    private static Phase _phase = Phase.Idle;
     private static readonly System.Random Rng = new();
-    private static float _t0, _biteAt, _slackSince, _surgeAt, _nibbleAt;
+    private static float _phaseStart, _biteAt, _slackSince, _surgeAt, _nibbleAt;
     private static float _tension, _progress;          // play-the-line state
     private static Vector3 _target, _from;
     private static Catch _fish;
@@ -43,7 +43,7 @@ internal static class Rod
     /// </summary>
     public static void Reset()
     {
-        _s = S.Idle; WaterY = float.NaN;
+        _phase = Phase.Idle; WaterY = float.NaN;
         if (_bobber != null) UnityEngine.Object.Destroy(_bobber);
         if (_line != null) UnityEngine.Object.Destroy(_line);
         if (_show != null) UnityEngine.Object.Destroy(_show);
@@ -144,20 +144,20 @@ internal static class Rod
     {
         _heldFrame = Time.frameCount;
         _cam = cam; hint = null;
-        switch (_s)
+        switch (_phase)
         {
-            case S.Idle:
+            case Phase.Idle:
                 // Aim is re-tested at most 10 times a second on unscaled time; between tests the
                 // last result is reused by the hint and by Update's cast.
                 if (Time.unscaledTime >= _aimAt) { _aimAt = Time.unscaledTime + 0.1f; _aimOk = AimWater(cam, out _aim, out _aimWhy); }
                 uint bait = BaitCount();
                 hint = !_aimOk ? _aimWhy : (bait == 0 ? "No bait - Randy's stand at the docks sells it" : $"[Click] Cast    ({bait} bait)");
                 break;
-            case S.Casting: hint = null; break;
-            case S.Waiting: hint = "Waiting for a bite...    [Click] Reel in"; break;
-            case S.Bite: hint = "BITE! [Click] Hook it!"; break;
-            case S.Reeling: hint = null; break;   // the tension bar is the readout
-            case S.Landed: hint = null; break;      // the catch itself is the prize
+            case Phase.Casting: hint = null; break;
+            case Phase.Waiting: hint = "Waiting for a bite...    [Click] Reel in"; break;
+            case Phase.Bite: hint = "BITE! [Click] Hook it!"; break;
+            case Phase.Reeling: hint = null; break;   // the tension bar is the readout
+            case Phase.Landed: hint = null; break;      // the catch itself is the prize
         }
         // Always true.
         return true;
@@ -166,7 +166,7 @@ internal static class Rod
     // Bait is an item in the real inventory, `gf_bait`.
     private static uint BaitCount()
     {
-        try { return PlayerSingleton<PlayerInventory>.Instance?.GetAmountOfItem("gf_bait") ?? 0u; }
+        try { return PlayerSingleton<PlayerInventory>.Instance?.GetAmountOfItem(FishCore.BaitId) ?? 0u; }
         catch { return 0; }
     }
 
@@ -180,9 +180,9 @@ internal static class Rod
         {
             // Putting the rod away ends any cast, wait or fight; only a fight gets a message. A
             // landed catch keeps its display timer running.
-            if (_s != S.Idle && _s != S.Landed) End(_s == S.Reeling ? "You put the rod away and the fish swam off." : null);
+            if (_phase != Phase.Idle && _phase != Phase.Landed) End(_phase == Phase.Reeling ? "You put the rod away and the fish swam off." : null);
             if (_view != null && _view.activeSelf) _view.SetActive(false);
-            if (_s == S.Landed) UpdateLanded();
+            if (_phase == Phase.Landed) UpdateLanded();
             return;
         }
         ShowView();
@@ -193,29 +193,29 @@ internal static class Rod
         // Fishing timers use scaled time, unlike the aim throttle.
         float now = Time.time;
 
-        switch (_s)
+        switch (_phase)
         {
-            case S.Idle:
+            case Phase.Idle:
                 if (click && _aimOk)
                 {
                     uint bait = BaitCount();
-                    if (bait == 0) { Hand.Notify("Gone Fishing", "You're out of bait. Randy's stand at the docks sells it."); break; }
+                    if (bait == 0) { FortifyApi.Notify("Gone Fishing", "You're out of bait. Randy's stand at the docks sells it."); break; }
                     // Bait is taken before the cast; if removal fails the cast still goes ahead.
-                    try { PlayerSingleton<PlayerInventory>.Instance.RemoveAmountOfItem("gf_bait", 1u); } catch { }
+                    try { PlayerSingleton<PlayerInventory>.Instance.RemoveAmountOfItem(FishCore.BaitId, 1u); } catch { }
                     Casts++;
                     // The landing spot is jittered by up to 0.4 m on x and z.
                     _target = _aim + new Vector3((float)(Rng.NextDouble() - 0.5) * 0.8f, 0, (float)(Rng.NextDouble() - 0.5) * 0.8f);
                     _from = TipPos();
-                    _s = S.Casting; _t0 = now;
+                    _phase = Phase.Casting; _phaseStart = now;
                     EnsureBobber();
                     FishSound.Play(FishSound.Whoosh, _cam.transform.position, 0.5f);
                 }
                 break;
 
-            case S.Casting:
+            case Phase.Casting:
             {
                 // The cast flies for 0.75 s.
-                float a = Mathf.Clamp01((now - _t0) / 0.75f);
+                float a = Mathf.Clamp01((now - _phaseStart) / 0.75f);
                 // Parabolic arc from the rod tip to the target.
                 Vector3 p = Vector3.Lerp(_from, _target, a);
                 // Peak height grows with distance: a 10 m cast rises 3 m above the straight line
@@ -224,7 +224,7 @@ internal static class Rod
                 _bobber.transform.position = p;
                 if (a >= 1f)
                 {
-                    _s = S.Waiting; _t0 = now;
+                    _phase = Phase.Waiting; _phaseStart = now;
                     // A random wait for the bite, with a nibble halfway there.
                     float wait = 4f + (float)Rng.NextDouble() * 10f;
                     _biteAt = now + wait;
@@ -234,7 +234,7 @@ internal static class Rod
                 break;
             }
 
-            case S.Waiting:
+            case Phase.Waiting:
             {
                 Vector3 bob = _target + Vector3.up * (0.02f + Mathf.Sin(now * 2.1f) * 0.025f);
                 // The nibble dips the bobber 6 cm for a quarter second.
@@ -248,32 +248,32 @@ internal static class Rod
                     // The power skews weight toward MinKg: a roll of 0.5 gives about 29% of the
                     // way to MaxKg.
                     _kg = Mathf.Lerp(_fish.MinKg, _fish.MaxKg, Mathf.Pow((float)Rng.NextDouble(), 1.8f));
-                    _s = S.Bite; _t0 = now;
+                    _phase = Phase.Bite; _phaseStart = now;
                     FishSound.Play(FishSound.Splash, _target, 0.9f);
                 }
                 break;
             }
 
-            case S.Bite:
+            case Phase.Bite:
                 _bobber.transform.position = _target + Vector3.down * (0.12f + Mathf.Abs(Mathf.Sin(now * 14f)) * 0.06f);
                 // The player has 1.4 s to hook. _devHook is cleared so it hooks only one bite.
                 if (click || _devHook)
                 {
                     _devHook = false;
-                    _s = S.Reeling; _t0 = now;
+                    _phase = Phase.Reeling; _phaseStart = now;
                     // Tension starts inside the safe band, and the first surge comes 0.8 s in.
                     _tension = 0.35f; _progress = 0f;
                     _slackSince = -1f;
                     _surgeAt = now + 0.8f;
                 }
-                else if (now - _t0 > 1.4f) { Lost++; End("Too slow - it stole the bait."); }
+                else if (now - _phaseStart > 1.4f) { Lost++; End("Too slow - it stole the bait."); }
                 break;
 
-            case S.Reeling:
+            case Phase.Reeling:
                 Reel(hold, now);
                 break;
 
-            case S.Landed:
+            case Phase.Landed:
                 UpdateLanded();
                 break;
         }
@@ -365,7 +365,7 @@ internal static class Rod
     private static void Land()
     {
         Landed++;
-        _s = S.Landed; _t0 = Time.time;
+        _phase = Phase.Landed; _phaseStart = Time.time;
         if (_bobber != null) _bobber.SetActive(false);
         FishSound.Play(FishSound.Splash, _cam.transform.position + _cam.transform.forward, 0.7f);
         if (_fish.Id == "gf_stash")
@@ -373,15 +373,14 @@ internal static class Rod
             // The stash pays out in cash.
             int v = 250 + Rng.Next(66) * 10;   // $250-$900
             try { S1API.Money.Money.ChangeCashBalance(v, true, true); } catch { }
-            const string stashHdr = "Gone Fishing";
-            Hand.Notify(stashHdr, $"You hauled up a Lost Stash! ${v} in soggy bills inside.");
+            FortifyApi.Notify("Gone Fishing", $"You hauled up a Lost Stash! ${v} in soggy bills inside.");
         }
         else
         {
             bool gave = Give(_fish.Id);
             string what = _fish.Junk ? "an Old Boot. Better luck next cast."
                 : $"a {_kg:0.0} kg {_fish.Name}! (Randy pays ${_fish.Value * (FishCore.FishPay?.Value ?? 1f):0})";
-            Hand.Notify("Gone Fishing", "You caught " + what + (gave ? "" : " No room in your pockets, so you let it go."));
+            FortifyApi.Notify("Gone Fishing", "You caught " + what + (gave ? "" : " No room in your pockets, so you let it go."));
             // The first real catch always becomes Best; after that only catches worth 200 or more
             // replace it. A fish let go still counts.
             if (!_fish.Junk && (Best == "" || _fish.Value >= 200))
@@ -443,21 +442,21 @@ internal static class Rod
     {
         if (_show != null) _show.transform.localRotation = Quaternion.Euler(0f, 90f + Mathf.Sin(Time.time * 3f) * 12f, 10f + Mathf.Sin(Time.time * 9f) * 4f);
         // The catch stays in view for 2.6 s.
-        if (Time.time - _t0 > 2.6f)
+        if (Time.time - _phaseStart > 2.6f)
         {
             if (_show != null) UnityEngine.Object.Destroy(_show);
             _show = null;
-            _s = S.Idle;
+            _phase = Phase.Idle;
         }
     }
 
     private static void End(string msg)
     {
         // End does not count a loss; callers that lose a fish add to Lost themselves.
-        _s = S.Idle;
+        _phase = Phase.Idle;
         if (_bobber != null) _bobber.SetActive(false);
         if (_line != null) _line.SetActive(false);
-        if (!string.IsNullOrEmpty(msg)) Hand.Notify("Gone Fishing", msg);
+        if (!string.IsNullOrEmpty(msg)) FortifyApi.Notify("Gone Fishing", msg);
 
     }
 
@@ -468,7 +467,7 @@ internal static class Rod
         if (_view == null || _view.transform.parent != _cam.transform)
         {
             if (_view != null) UnityEngine.Object.Destroy(_view);
-            var spec = Catalog.Get("gf_rod");
+            var spec = Catalog.Get(FishCore.RodId);
             if (spec?.Template == null) return;
             _view = FishModels.Plain(spec.Template, "GF_RodView");
             // The far end of the model's longest axis is the tip; it is pointed
@@ -490,7 +489,7 @@ internal static class Rod
         if (!_view.activeSelf) _view.SetActive(true);
 
         // The rod shakes while fighting a fish, harder as the tension rises.
-        if (_s == S.Reeling)
+        if (_phase == Phase.Reeling)
             _view.transform.localPosition = new Vector3(0.28f, -0.32f, 0.35f)
                 + new Vector3(Mathf.Sin(Time.time * 17f), Mathf.Sin(Time.time * 13f), 0f) * 0.006f * (1f + _tension * 2f);
     }
@@ -512,8 +511,8 @@ internal static class Rod
         _bobber.SetActive(true);
         if (_line == null)
         {
-            _line = Hand.Part(null, PrimitiveType.Cylinder, Vector3.zero, Vector3.one, Hand.Mat("gf_line", new Color(0.85f, 0.88f, 0.9f), 0, 0.6f), null, false, "GF_Line");
-            (_line.GetComponent<MeshRenderer>()).shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            _line = FortifyApi.Part(null, PrimitiveType.Cylinder, Vector3.zero, Vector3.one, FortifyApi.Mat("gf_line", new Color(0.85f, 0.88f, 0.9f), 0, 0.6f), null, false, "GF_Line");
+            _line.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
         _line.SetActive(true);
     }
@@ -522,7 +521,7 @@ internal static class Rod
     private static void UpdateLine()
     {
         if (_line == null || _bobber == null) return;
-        bool show = (_s == S.Casting || _s == S.Waiting || _s == S.Bite || _s == S.Reeling) && _bobber.activeSelf;
+        bool show = (_phase == Phase.Casting || _phase == Phase.Waiting || _phase == Phase.Bite || _phase == Phase.Reeling) && _bobber.activeSelf;
         if (_line.activeSelf != show) _line.SetActive(show);
         if (!show) return;
         Vector3 a = TipPos(), b = _bobber.transform.position + Vector3.up * 0.06f;
@@ -532,7 +531,7 @@ internal static class Rod
         _line.transform.position = (a + b) * 0.5f;
         // The cylinder's long axis is local up, so up is turned onto the tip-to-bobber direction.
         _line.transform.rotation = Quaternion.FromToRotation(Vector3.up, d / len);
-        float w = _s == S.Reeling ? 0.005f : 0.0035f;
+        float w = _phase == Phase.Reeling ? 0.005f : 0.0035f;
         // Unity's built-in cylinder is 2 units tall along its Y axis, so a Y scale of half the
         // length spans exactly tip to bobber.
         _line.transform.localScale = new Vector3(w, len * 0.5f, w);
@@ -541,7 +540,7 @@ internal static class Rod
     // ---------------- the tension readout while you're actually reeling ---------------
     public static void Draw()
     {
-        if (_s != S.Reeling) return;
+        if (_phase != Phase.Reeling) return;
         // UI scales with screen height against 1080, clamped to 0.8x to 2x.
         float s = Mathf.Clamp(Screen.height / 1080f, 0.8f, 2f);
         float w = 520 * s, h = 26 * s;
@@ -561,25 +560,25 @@ internal static class Rod
         DALVOTEC.FybCommon.Ui.Fill(new Rect(x, py, w * Mathf.Clamp01(_progress), 12 * s), new Color(0.35f, 0.65f, 1f));
     }
 
-    public static string State() => $"{_s}, water {Water():0.00} ({WaterWhy}), casts {Casts}, landed {Landed}, lost {Lost}, aim {_aimOk} {_aimWhy}, best {Best}";
+    public static string State() => $"{_phase}, water {Water():0.00} ({WaterWhy}), casts {Casts}, landed {Landed}, lost {Lost}, aim {_aimOk} {_aimWhy}, best {Best}";
 
     public static string Reeled()
     {
-        if (_s != S.Reeling) return "not reeling (" + _s + ")";
+        if (_phase != Phase.Reeling) return "not reeling (" + _phase + ")";
         _progress = 1f; _tension = 0.5f; return "reeled in";
     }
     // Hook makes a fish bite now and hooks it without a click.
     private static bool _devHook;
     public static string Hook()
     {
-        if (_s != S.Waiting) return "not waiting (" + _s + ")";
+        if (_phase != Phase.Waiting) return "not waiting (" + _phase + ")";
         // The next Update moves to Bite, and the one after hooks without a click.
         _biteAt = Time.time; _devHook = true; return "hooking";
     }
     // Bite skips the wait for a bite; the hook still takes a deliberate click.
     public static string Bite()
     {
-        if (_s != S.Waiting) return "not waiting (" + _s + ")";
+        if (_phase != Phase.Waiting) return "not waiting (" + _phase + ")";
         _biteAt = Time.time; return "biting";
     }
 

@@ -157,10 +157,10 @@ namespace GoneFishing
             {
                 foreach (float along in new[] { 2.6f, 3.4f, 4.2f })
                 {
-                    var cat = spot + fwd * 2.2f + right * (along * side) + Vector3.up * 6f;
+                    var origin = spot + fwd * 2.2f + right * (along * side) + Vector3.up * 6f;
                     // The ray starts 6 m up and runs 12 m, so ground from 6 m above to 6 m below
                     // the door's height counts.
-                    if (!Physics.Raycast(cat, Vector3.down, out var hit, 12f, -1, QueryTriggerInteraction.Ignore)) continue;
+                    if (!Physics.Raycast(origin, Vector3.down, out var hit, 12f, -1, QueryTriggerInteraction.Ignore)) continue;
                     // A normal with y above 0.85 allows slopes up to about 32 degrees.
                     if (hit.normal.y <= 0.85f) continue;               // not flat ground
                     // The box runs from 0.2 to 2.2 m above the hit, 1.8 m wide and 0.9 m deep,
@@ -210,11 +210,11 @@ namespace GoneFishing
             try
             {
                 var inv = PlayerSingleton<PlayerInventory>.Instance;
-                var def = Registry.GetItem<ItemDefinition>(id)?.GetDefaultInstance(qty);
+                var instance = Registry.GetItem<ItemDefinition>(id)?.GetDefaultInstance(qty);
                 // Checked before anything changes hands, so full pockets cost nothing.
-                if (inv == null || def == null || !inv.CanItemFitInInventory(def, qty))
+                if (inv == null || instance == null || !inv.CanItemFitInInventory(instance, qty))
                 { Say("Your pockets are full."); return false; }
-                inv.AddItemToInventory(def);
+                inv.AddItemToInventory(instance);
                 // Cash is only taken once the item has been added.
                 Money.ChangeCashBalance(-price, true, true);
                 Say("Thanks! Tight lines.");
@@ -287,10 +287,10 @@ namespace GoneFishing
             float bx = r.x + 40 * scale;
 
             if (Ui.Button(new Rect(bx, y, bw, bh), $"Fishing Rod  -  ${rodPrice:0}", true, false, Mathf.RoundToInt(19 * scale)))
-                Buy("gf_rod", 1, rodPrice, "a rod");
+                Buy(FishCore.RodId, 1, rodPrice, "a rod");
             y += bh + 12 * scale;
             if (Ui.Button(new Rect(bx, y, bw, bh), $"Bait x10  -  ${baitPrice:0}", true, false, Mathf.RoundToInt(19 * scale)))
-                Buy("gf_bait", 10, baitPrice, "bait");
+                Buy(FishCore.BaitId, 10, baitPrice, "bait");
             y += bh + 12 * scale;
             // Recounted on every draw, so the label follows the inventory as it changes.
             var (n, v) = CatchValue();

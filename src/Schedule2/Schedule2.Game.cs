@@ -152,8 +152,6 @@ namespace GoneFishing
                 {
                     // Lost Stash is the only catch registered without a catalog item.
                     if (c.Id == "gf_stash") continue;
-                    // Each BuildModel closure keeps its own catch.
-                    var k = c;
                     // After the stash is skipped, the boot is the only Junk entry, so the boot
                     // text covers every junk item registered here.
                     Catalog.Add(new ItemSpec
@@ -161,7 +159,7 @@ namespace GoneFishing
                         Id = c.Id, Name = c.Name, Kind = PlaceKind.Ground,
                         Price = c.Value, RotateStep = 45f, StackLimit = 10, NotSold = true,
                         IconColor = new Color(0.3f, 0.45f, 0.55f),
-                        BuildModel = () => FishModels.Fish(k),
+                        BuildModel = () => FishModels.Fish(c),
                         Description = c.Junk ? "Somebody's old boot. Randy will take it off your hands for a dollar."
                             : "A fresh " + c.Name + " from the waters around Hyland Point. Sell it at Randy's stand, or put it on display.",
                     });

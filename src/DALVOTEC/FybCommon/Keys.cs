@@ -91,9 +91,9 @@ namespace DALVOTEC.FybCommon
             if (!_legacyBroken) { try { return Input.inputString ?? ""; } catch { _legacyBroken = true; } }
             var s = new StringBuilder();
             for (char c = 'a'; c <= 'z'; c++)
-                if (RawDown((KeyCode)(97 + (c - 'a')))) s.Append(shift ? char.ToUpperInvariant(c) : c);
+                if (RawDown(KeyCode.A + (c - 'a'))) s.Append(shift ? char.ToUpperInvariant(c) : c);
             for (int i = 0; i <= 9; i++)
-                if (RawDown((KeyCode)(48 + i))) s.Append((char)(shift ? ")!@#$%^&*("[i] : (ushort)(48 + i)));
+                if (RawDown(KeyCode.Alpha0 + i)) s.Append((char)(shift ? ")!@#$%^&*("[i] : '0' + i));
             if (RawDown(KeyCode.Space)) s.Append(' ');
             if (RawDown(KeyCode.Minus)) s.Append('-');
             if (RawDown(KeyCode.Quote)) s.Append('\'');

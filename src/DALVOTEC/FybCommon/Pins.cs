@@ -25,11 +25,11 @@ namespace DALVOTEC.FybCommon
         /// Keyed by the native pointer of the character's NPCMovement, so the set is only
         /// meaningful for the world those objects live in.
         /// </summary>
-        public static void Set(NPC nat, bool on)
+        public static void Set(NPC npc, bool on)
         {
             try
             {
-                var mv = nat != null ? nat.Movement : null;
+                var mv = npc != null ? npc.Movement : null;
                 if (mv == null) return;
                 if (on) Held.Add(mv.Pointer);
                 else Held.Remove(mv.Pointer);
@@ -37,9 +37,9 @@ namespace DALVOTEC.FybCommon
             catch { }
         }
 
-        public static bool IsHeld(NPC nat)
+        public static bool IsHeld(NPC npc)
         {
-            try { var mv = nat != null ? nat.Movement : null; return mv != null && Held.Contains(mv.Pointer); }
+            try { var mv = npc != null ? npc.Movement : null; return mv != null && Held.Contains(mv.Pointer); }
             catch { return false; }
         }
 
@@ -93,10 +93,10 @@ namespace DALVOTEC.FybCommon
         {
             try
             {
-                NPC? nat = __instance != null ? __instance.npc : null;
+                NPC? npc = __instance != null ? __instance.npc : null;
                 // A character that is not pinned keeps the original animation update.
-                if (nat == null || !IsHeld(nat)) return true;
-                AvatarAnimation? avatar = nat.Avatar != null ? nat.Avatar.Animation : null;
+                if (npc == null || !IsHeld(npc)) return true;
+                AvatarAnimation? avatar = npc.Avatar != null ? npc.Avatar.Animation : null;
                 if (avatar != null) { avatar.SetMotion(Vector3.zero, false); avatar.SetDirection(0f); avatar.SetStrafe(0f); }
                 return false;
             }

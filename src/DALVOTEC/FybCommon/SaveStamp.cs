@@ -49,10 +49,10 @@ namespace DALVOTEC.FybCommon
                 // The raw ticks are taken without the kind. The kind decides only which file clock
                 // is compared against them.
                 var createdUtc = new DateTime(info.DateCreated.Ticks);
-                bool createdUtcValue;
-                try { createdUtcValue = info.DateCreated.Kind == Il2CppSystem.DateTimeKind.Utc; }
-                catch { createdUtcValue = false; }      // unreadable → treated as local
-                DateTime mtime = createdUtcValue
+                bool createdIsUtc;
+                try { createdIsUtc = info.DateCreated.Kind == Il2CppSystem.DateTimeKind.Utc; }
+                catch { createdIsUtc = false; }      // unreadable → treated as local
+                DateTime mtime = createdIsUtc
                     ? File.GetLastWriteTimeUtc(path)
                     : File.GetLastWriteTime(path);
                 // With a save created at 12:00, a file written at 11:59 is kept and one written at

@@ -107,7 +107,7 @@ namespace DALVOTEC.ZenroLix
                     // Hidden pieces aren't published.
                     if (!p.Go.activeInHierarchy) continue;
                     var t = p.Go.transform;
-                    var q = t.position;
+                    var pos = t.position;
                     var rot = t.rotation;
                     var s = t.lossyScale;
 
@@ -115,7 +115,7 @@ namespace DALVOTEC.ZenroLix
                     // "id;1.25,0,-3.5;0,0.7071,0,0.7071;1,1,1".
                     if (sb.Length > 0) sb.Append('~');
                     sb.Append(p.Spec.Id).Append(';');
-                    Num(sb, q.x); sb.Append(','); Num(sb, q.y); sb.Append(','); Num(sb, q.z); sb.Append(';');
+                    Num(sb, pos.x); sb.Append(','); Num(sb, pos.y); sb.Append(','); Num(sb, pos.z); sb.Append(';');
                     Num(sb, rot.x, 4); sb.Append(','); Num(sb, rot.y, 4); sb.Append(','); Num(sb, rot.z, 4); sb.Append(','); Num(sb, rot.w, 4); sb.Append(';');
                     Num(sb, s.x, 3); sb.Append(','); Num(sb, s.y, 3); sb.Append(','); Num(sb, s.z, 3);
                 }

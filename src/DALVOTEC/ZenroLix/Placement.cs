@@ -607,13 +607,13 @@ internal static class Placement
         {
             var list = Property.OwnedProperties;
             Property best = null;
-            float within0 = within;
+            float nearest = within;
             for (int i = 0; list != null && i < list.Count; i++)
             {
                 Property prop = list[i];
                 if (prop == null) continue;
                 float d = DistanceToProperty(prop, point);
-                if (d < within0) { within0 = d; best = prop; }
+                if (d < nearest) { nearest = d; best = prop; }
             }
             return best;
         }
@@ -741,8 +741,8 @@ internal static class Placement
         // Left Alt shrinks the footprint to 60% before the 0.06 margin comes off. With extents.x
         // of 0.5 the half width is 0.44 normally and 0.24 when close. The 0.02 floor keeps the box
         // from ever being empty.
-        float mouth = close ? 0.6f : 1f;
-        Vector3 half = new(Mathf.Max(0.02f, b.extents.x * mouth - 0.06f), Mathf.Max(0.02f, b.extents.y - 0.06f - lift * 0.5f), Mathf.Max(0.02f, b.extents.z * mouth - 0.06f));
+        float footprint = close ? 0.6f : 1f;
+        Vector3 half = new(Mathf.Max(0.02f, b.extents.x * footprint - 0.06f), Mathf.Max(0.02f, b.extents.y - 0.06f - lift * 0.5f), Mathf.Max(0.02f, b.extents.z * footprint - 0.06f));
         Vector3 center = pos + rot * (b.center + new Vector3(0, 0.06f + lift * 0.5f, 0));
 
         return Clear(center, half, rot, ground, player);
@@ -753,10 +753,10 @@ internal static class Placement
         // The body forward of the mounting point has to be clear; the wall
         // it hangs on is not a reason to refuse it.
         Bounds b = _ghostLocalBounds;
-        float mouth = close ? 0.6f : 1f;
+        float footprint = close ? 0.6f : 1f;
         Vector3 half = new(
-            Mathf.Max(0.02f, b.extents.x * mouth - 0.04f),
-            Mathf.Max(0.02f, b.extents.y * mouth - 0.04f),
+            Mathf.Max(0.02f, b.extents.x * footprint - 0.04f),
+            Mathf.Max(0.02f, b.extents.y * footprint - 0.04f),
             Mathf.Max(0.02f, b.extents.z - 0.04f));   // right up against the wall, not over it
 
         return Clear(pos + rot * (b.center + Vector3.forward * 0.03f), half, rot, wall, player);

@@ -20,11 +20,11 @@ namespace DALVOTEC.ZenroLix
 
             try
             {
-                var player = PlayerSingleton<PlayerCamera>.Instance;
+                var cam = PlayerSingleton<PlayerCamera>.Instance;
                 bool typingSuppressed = GameInput.IsTyping || FybCommon.Keys.Suppressed;
 
                 // Not stuck, or a screen is really open: leave it alone.
-                if (!typingSuppressed || player == null || player.ActiveUIElementCount != 0
+                if (!typingSuppressed || cam == null || cam.ActiveUIElementCount != 0
                     || Cursor.lockState != CursorLockMode.Locked || Cursor.visible) { _since = -1f; return; }
                 if (TextBoxInUse()) { _since = -1f; return; }
 
