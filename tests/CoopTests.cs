@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 namespace GoneFishing.Tests;
 
 /// <summary>
-/// J9 in the shared world (the mod is lobby member 1); the other members are written into the
+/// Co-op in the shared world (the mod is lobby member 1); the other members are written into the
 /// lobby file as another example would leave it. Each test leaves the lobby at its end.
 /// </summary>
 [Collection("world")]
@@ -52,7 +52,7 @@ public class CoopTests(World world)
 
     void Wait() => world.Host.Run("wait 1.6");   // both the build (1.5 s) and the view (1 s) have run since
 
-    [Fact] // J9
+    [Fact]
     public void OtherMembersLayoutsAreMirroredReplacedAndRemoved()
     {
         Lobby((7, Data(Fish(0, -2))), (8, Data(Fish(1, -3) + "~" + Fish(2, -3))));

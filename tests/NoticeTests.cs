@@ -15,7 +15,7 @@ public class NoticeTests(World world)
     const string Notice = "[notice] Gone Fishing: Gone Fishing: Randy has a bait & rod stand";
     const string Cleared = "[GoneFishing] Input: something left the game thinking you were still typing (typing); cleared so you can use things again.";
 
-    [Fact] // J10: sent on the first start only, remembered in the preferences file
+    [Fact] // sent on the first start only, remembered in the preferences file
     public void TheWhereToBuyNoticeIsSentOncePerInstall()
     {
         var folder = Directory.CreateTempSubdirectory("gf-notice").FullName;
@@ -27,7 +27,7 @@ public class NoticeTests(World world)
         Assert.DoesNotContain("[notice]", second);
     }
 
-    [Theory] // J10: the saved setting decides, not whether it exists
+    [Theory] // the saved setting decides, not whether it exists
     [InlineData("true", false)]
     [InlineData("false", true)]
     public void TheNoticeGoesByTheSavedSetting(string shown, bool sent)
@@ -38,7 +38,7 @@ public class NoticeTests(World world)
         Assert.Equal(sent, World.Example("wait 8", folder).Contains(Notice));
     }
 
-    [Theory] // J12: linked up with the companion (its dev keys give), else on its own
+    [Theory] // linked up with the companion (its dev keys give), else on its own
     [InlineData("--with-companion", "[GoneFishing] Linked up with Fortify Your Base 1.0.0-standin.", true)]
     [InlineData("", "[GoneFishing] Running on its own.", false)]
     public void LinkedModeFollowsTheCompanion(string args, string line, bool devKeys)
@@ -48,7 +48,7 @@ public class NoticeTests(World world)
         Assert.Equal(devKeys, o.Contains("> gf_bait x2"));
     }
 
-    [Theory] // J12: a companion below contract level 3 counts as absent, and its use key is not read
+    [Theory] // a companion below contract level 3 counts as absent, and its use key is not read
     [InlineData(2, false, "E")]
     [InlineData(3, true, "F")]
     public void ACompanionBelowLevelThreeCountsAsAbsent(int level, bool present, string useKey)
@@ -64,7 +64,7 @@ public class NoticeTests(World world)
         alc.Unload();
     }
 
-    [Fact] // J13: the typing flag left on is cleared after 2 s
+    [Fact] // the typing flag left on is cleared after 2 s
     public void AStuckTypingFlagIsClearedAfterTwoSeconds()
     {
         var o = World.Example("wait 8;typing on;wait 1;inv;wait 2");
@@ -72,7 +72,7 @@ public class NoticeTests(World world)
         Assert.True(inv > 0 && o.IndexOf(Cleared, StringComparison.Ordinal) > inv, o);
     }
 
-    [Fact] // J13: not while a UI element is open, even with the cursor locked; once it shuts, it is
+    [Fact] // not while a UI element is open, even with the cursor locked; once it shuts, it is
     public void TheWatchdogLeavesTheFlagWhileAUiElementIsOpen()
     {
         var cam = PlayerSingleton<PlayerCamera>.Instance;

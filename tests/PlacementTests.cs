@@ -18,7 +18,7 @@ public class PlacementTests
 
     static int Placed(string o) => o.Split("> gf_Placed_").Length - 1;
 
-    [Fact] // J7
+    [Fact]
     public void AHeldFishIsPlacedOnTheGridAndPickedBackUp()
     {
         var o = World.Example("give gf_mackerel 2;equip gf_mackerel;look 0 0 -2;screen;key R;click;scene gf_Placed_;inv;"
@@ -60,7 +60,7 @@ public class PlacementTests
         Assert.Contains("> gf_Placed_gf_mackerel at (0.00, 0.00, -2.00)", o);
     }
 
-    [Theory] // J11: only with DevKeys on, and only with Left Alt
+    [Theory] // only with DevKeys on, and only with Left Alt
     [InlineData(true, "key U alt", true)]
     [InlineData(true, "key U", false)]
     [InlineData(false, "key U alt", false)]

@@ -16,7 +16,7 @@ public class SaveTests
     static DateTime Created(string folder)
         => new(long.Parse(File.ReadAllText(Path.Combine(folder, "Saves", "SaveGame_1", "created.txt")), CultureInfo.InvariantCulture), DateTimeKind.Utc);
 
-    [Fact] // J8: saved, put back on the next start and on a reload, set aside for a new game
+    [Fact] // saved, put back on the next start and on a reload, set aside for a new game
     public void PlacedItemsAreSavedLoadedAndSetAsideForANewGame()
     {
         var folder = Fresh();

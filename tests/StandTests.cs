@@ -12,7 +12,7 @@ namespace GoneFishing.Tests;
 [Collection("world")]
 public class StandTests(World world)
 {
-    [Fact] // J3
+    [Fact]
     public void TheStandIsSetDownRightOfRandysDoorSixSecondsAfterTheLoad()
     {
         var o = World.Example("wait 5;dev State;wait 2;scene GF_RandysStand");
@@ -22,7 +22,7 @@ public class StandTests(World world)
         Assert.Contains("> GF_RandysStand at (-17.40, 0.00, -9.80) turned 0", o);
     }
 
-    [Fact] // J4
+    [Fact]
     public void TheShopSellsRodsAndBaitAndBuysTheCatch()
     {
         var o = World.Example("wait 8;goto -17 0 -8;screen;key E;screen;cash 100;press Fishing Rod;screen;cash 1000;press Fishing Rod;press Bait x10;"

@@ -12,7 +12,7 @@ namespace GoneFishing.Tests;
 [Collection("world")]
 public class StartTests(World world)
 {
-    [Fact] // J1
+    [Fact]
     public void StartMakesTheSettingsAndTheCatalog()
     {
         Assert.Contains("[GoneFishing] Gone Fishing loaded.", world.Before);
@@ -26,7 +26,7 @@ public class StartTests(World world)
                      Catalog.Items.Select(s => s.Id));
     }
 
-    [Fact] // J1: a start that throws leaves the mod inert
+    [Fact] // a start that throws leaves the mod inert
     public void AStartThatThrowsLeavesTheModInert()
     {
         // A fresh copy of the mod and its host, where a setting of the mod's name was already
@@ -43,7 +43,7 @@ public class StartTests(World world)
         alc.Unload();
     }
 
-    [Fact] // J2
+    [Fact]
     public void ItemsAreRegisteredOnceTheGameRegistryIsThere()
     {
         Assert.DoesNotContain("Registered", world.Before);
